@@ -25,7 +25,7 @@ namespace XmlTransform
             {
                 Uri u;
 
-                if (Uri.TryCreate(relativeUri, UriKind.RelativeOrAbsolute, out u))
+                if (Uri.TryCreate(Path.GetFullPath(relativeUri), UriKind.RelativeOrAbsolute, out u))
                     return u;
                 else
                     return null;

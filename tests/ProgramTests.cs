@@ -74,6 +74,25 @@ namespace XmlTransform.Tests
         }
 
         [Fact]
+        public void CachePathsFindDtdByNameThenByHashedName()
+        {
+            Write("dtd.xml", "<!DOCTYPE books SYSTEM \"books.dtd\"><books>&pub;</books>");
+            Write("hash.xsl", Stylesheet + "<msxsl:script language=\"C#\" implements-prefix=\"my\">public int Hash() { return new System.Uri(System.IO.Path.GetFullPath(\"dtd.xml\")).GetHashCode(); }</msxsl:script>"
+                + "<xsl:template match=\"/\"><xsl:value-of select=\".\"/>|<xsl:value-of select=\"my:Hash()\"/></xsl:template></xsl:stylesheet>");
+            string dtd = Write("first/books.dtd", "<!ENTITY pub \"Publisher\">");
+            string[] args = { "dtd.xml", "hash.xsl", "out.txt", "-cache_paths", Path.Combine(dir, "first") + ";" + Path.Combine(dir, "second") };
+
+            Assert.Equal(0, Run(args).Code);
+            string output = Output();
+            Assert.StartsWith("Publisher|", output);
+
+            Directory.CreateDirectory(Path.Combine(dir, "second"));
+            File.Move(dtd, Path.Combine(dir, "second", output.Split('|')[1] + "books.dtd"));
+            Assert.Equal(0, Run(args).Code);
+            Assert.Equal(output, Output());
+        }
+
+        [Fact]
         public void MissingArgumentsPrintReport()
         {
             var (code, console) = Run("in.xml");
