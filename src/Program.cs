@@ -116,7 +116,7 @@ namespace XmlTransform
                 if (xe is XsltException)
                 {
                     XsltException xslt = (XsltException)xe;
-                    log_data.AppendLine("Error occured in " + xslt.SourceUri.ToString() + " at Line " + xslt.LineNumber + ", position " + xslt.LinePosition);
+                    log_data.AppendLine("Error occured in " + xslt.SourceUri + " at Line " + xslt.LineNumber + ", position " + xslt.LinePosition);
                 }
 
                 log_data.AppendLine();

@@ -103,17 +103,20 @@ namespace XmlTransform.Tests
         }
 
         [Fact]
-        public void LogFileTakesCompileErrorReport()
+        public void LogFileTakesReportOfCompileAndTransformErrors()
         {
             Write("in.xml", "<a/>");
             Write("bad.xsl", Stylesheet + "<xsl:template match=\"/\"><xsl:value-of select=\"a[[\"/></xsl:template></xsl:stylesheet>");
+            Write("miss.xsl", Stylesheet + "<xsl:template match=\"/\"><xsl:value-of select=\"document('missing.xml')\"/></xsl:template></xsl:stylesheet>");
             string log = Path.Combine(dir, "err.log");
 
             var (code, console) = Run("in.xml", "bad.xsl", "out.txt", "-log_file", log);
-
             Assert.Equal(255, code);
             Assert.Equal("", console);
             Assert.Matches("Error occured in file:.*bad.xsl at Line 1", File.ReadAllText(log));
+
+            Assert.Equal(255, Run("in.xml", "miss.xsl", "out.txt", "-log_file", log).Code);
+            Assert.Contains("missing.xml", File.ReadAllText(log));
         }
     }
 }
