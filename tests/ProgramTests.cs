@@ -23,7 +23,7 @@ namespace XmlTransform.Tests
 
         (int Code, string Console) Run(params string[] args)
         {
-            var start = new ProcessStartInfo("mono") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            var start = new ProcessStartInfo("mono") { WorkingDirectory = dir, RedirectStandardOutput = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "../../../../src/bin/Debug/net48/XmlTransform.exe"));
             foreach (string arg in args)
                 start.ArgumentList.Add(arg);
