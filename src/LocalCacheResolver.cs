@@ -31,7 +31,7 @@ namespace XmlTransform
                     return null;
             }
 
-            int the_hash = baseUri.GetHashCode();
+            int? the_hash = baseUri?.GetHashCode();
 
             foreach (string path in _paths)
             {

@@ -74,7 +74,7 @@ namespace XmlTransform.Tests
         }
 
         [Fact]
-        public void CachePathsFindDtdByNameThenByHashedName()
+        public void CachePathsFindDtdByNameThenByHashedNameAndReportMissingInput()
         {
             Write("dtd.xml", "<!DOCTYPE books SYSTEM \"books.dtd\"><books>&pub;</books>");
             Write("hash.xsl", Stylesheet + "<msxsl:script language=\"C#\" implements-prefix=\"my\">public int Hash() { return new System.Uri(System.IO.Path.GetFullPath(\"dtd.xml\")).GetHashCode(); }</msxsl:script>"
@@ -90,6 +90,10 @@ namespace XmlTransform.Tests
             File.Move(dtd, Path.Combine(dir, "second", output.Split('|')[1] + "books.dtd"));
             Assert.Equal(0, Run(args).Code);
             Assert.Equal(output, Output());
+
+            var (code, console) = Run("nothere.xml", "hash.xsl", "out.txt", "-cache_paths", Path.Combine(dir, "first"));
+            Assert.Equal(255, code);
+            Assert.Contains("nothere.xml", console);
         }
 
         [Fact]
