@@ -37,7 +37,7 @@ namespace XmlTransform
             }
 
 
-            if (ret.IsFile && !File.Exists(ret.PathAndQuery))
+            if (ret.IsFile && !File.Exists(ret.LocalPath))
             {
                 foreach (string search_path in _search_paths)
                 {
