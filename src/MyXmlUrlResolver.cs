@@ -24,18 +24,7 @@ namespace XmlTransform
 
         public override Uri ResolveUri(Uri baseUri, string relativeUri)
         {
-            Uri ret;
-
-            if (baseUri != null)
-            {
-                ret = base.ResolveUri(baseUri, relativeUri);
-            }
-
-            else
-            {
-                ret = base.ResolveUri(baseUri, relativeUri);
-            }
-
+            Uri ret = base.ResolveUri(baseUri, relativeUri);
 
             if (ret.IsFile && !File.Exists(ret.LocalPath))
             {
@@ -45,8 +34,7 @@ namespace XmlTransform
 
                     if (File.Exists(path))
                     {
-                        Uri u = new Uri("file://" + path, UriKind.Absolute);
-                        return u;
+                        return new Uri("file://" + path, UriKind.Absolute);
                     }
                 }
             }
