@@ -39,21 +39,18 @@ namespace XmlTransform
 
                 if (File.Exists(the_path))
                 {
-                    Uri u = new Uri("file://" + the_path, UriKind.RelativeOrAbsolute);
-                    return u;
+                    return new Uri("file://" + the_path, UriKind.RelativeOrAbsolute);
                 }
 
                 the_path = path + "\\" + the_hash.ToString() + relativeUri;
 
                 if (File.Exists(the_path))
                 {
-                    Uri u = new Uri("file://" + the_path, UriKind.RelativeOrAbsolute);
-                    return u;
+                    return new Uri("file://" + the_path, UriKind.RelativeOrAbsolute);
                 }
             }
 
-            Uri ret = base.ResolveUri(baseUri, relativeUri);
-            return ret;
+            return base.ResolveUri(baseUri, relativeUri);
         }
     }
 }
